@@ -1,0 +1,125 @@
+using System.Drawing;
+using System.IO;
+using Xunit;
+using ZXing;
+
+namespace IMQRCode.Tests
+{
+    public class QRFinderTests
+    {
+        private static Result Decode(Bitmap bmp)
+        {
+            BarcodeReader reader = new BarcodeReader();
+            reader.Options.TryHarder = true;
+            return reader.Decode(bmp);
+        }
+
+        [Fact]
+        public void CreateBarCodeWritesQrAndCode128LabelsAndRefusesEmptyText()
+        {
+            string qrPath = Path.GetTempFileName() + ".png";
+            string codePath = Path.GetTempFileName() + ".png";
+            Assert.True(QRFinder.createBarCode(qrPath, "DOC-000123", 300, 300, 0, true, 4, "Invoices"));
+            Assert.True(QRFinder.createBarCode(codePath, "DOC-000124", 200, 400, 1, true));
+            using (Bitmap qr = new Bitmap(qrPath))
+            using (Bitmap code = new Bitmap(codePath))
+            {
+                Assert.Equal(new Size(300, 300), qr.Size);
+                Result qrResult = Decode(qr);
+                Assert.Equal(BarcodeFormat.QR_CODE, qrResult.BarcodeFormat);
+                Assert.Equal("DOC-000123", qrResult.Text);
+                Result codeResult = Decode(code);
+                Assert.Equal(BarcodeFormat.CODE_128, codeResult.BarcodeFormat);
+                Assert.Equal("DOC-000124", codeResult.Text);
+            }
+            Assert.False(QRFinder.createBarCode(Path.GetTempFileName() + ".png", "", 300, 300, 0, true));
+        }
+
+        [Fact]
+        public void CreateBarCodeBitmapCutsACaptionThatDoesNotFit()
+        {
+            int nbMaxCharacter = 99;
+            using (Bitmap label = QRFinder.createBarCodeBitmap("DOC-1", 300, 300, 0, true, ref nbMaxCharacter, 4, "Short"))
+            {
+                Assert.Equal("DOC-1", Decode(label).Text);
+            }
+            Assert.Equal(99, nbMaxCharacter);
+
+            string caption = new string('W', 40);
+            using (Bitmap label = QRFinder.createBarCodeBitmap("DOC-1", 300, 300, 0, true, ref nbMaxCharacter, 4, caption))
+            {
+                Assert.Equal("DOC-1", Decode(label).Text);
+            }
+            Assert.InRange(nbMaxCharacter, 1, caption.Length - 1);
+        }
+
+        [Fact]
+        public void CreateQRCodeGivesABitmapOfTheAskedSize()
+        {
+            using (Bitmap qr = QRFinder.createQRCode("QRDATA-42", 200, 240))
+            {
+                Assert.Equal(new Size(240, 200), qr.Size);
+                Assert.Equal("QRDATA-42", Decode(qr).Text);
+            }
+        }
+
+        [Fact]
+        public void CheckTextLengthInBarCodeOnAnA4Sheet()
+        {
+            QRFinder finder = new QRFinder();
+            int counter = 1;
+            Assert.Equal(0, finder.CheckTextLengthInBarCode(21, 29.7, 0, 0, 0, 0, 3, 8, "DOC-", ref counter, 0, true, 4, "Invoices"));
+            Assert.Equal("", finder.PrintErrorMsg);
+
+            string caption = new string('W', 60);
+            int fit = finder.CheckTextLengthInBarCode(21, 29.7, 0, 0, 0, 0, 3, 8, "DOC-", ref counter, 0, true, 4, caption);
+            Assert.InRange(fit, 1, caption.Length - 1);
+
+            Assert.Equal(-1, finder.CheckTextLengthInBarCode(0, 29.7, 0, 0, 0, 0, 3, 8, "DOC-", ref counter, 0, true));
+            Assert.Equal("Invalid parameters", finder.PrintErrorMsg);
+
+            Assert.Equal(-1, finder.CheckTextLengthInBarCode(21, 29.7, 0, 0, 0, 0, 3, 0, "DOC-", ref counter, 0, true));
+            Assert.NotEqual("", finder.PrintErrorMsg);
+        }
+
+        [Fact]
+        public void IsCodeFindsOnlyTheCodeInTheScan()
+        {
+            using (Bitmap scan = QRFinder.createQRCode("DOC-000123", 300, 300))
+            {
+                Assert.True(new QRFinder(scan).IsCode("doc-000123"));
+                Assert.False(new QRFinder(scan).IsCode("DOC-000124"));
+            }
+        }
+
+        [Fact]
+        public void IsCodeFindsATurnedCode128LabelInALargeScan()
+        {
+            int nbMaxCharacter = 0;
+            using (Bitmap label = QRFinder.createBarCodeBitmap("DOC-000125", 150, 800, 1, true, ref nbMaxCharacter))
+            using (Bitmap scan = new Bitmap(2400, 1800))
+            {
+                using (Graphics g = Graphics.FromImage(scan))
+                {
+                    g.Clear(Color.White);
+                    g.TranslateTransform(1200, 900);
+                    g.RotateTransform(10);
+                    g.DrawImage(label, -label.Width / 2, -label.Height / 2);
+                }
+                Assert.True(new QRFinder(scan).IsCode("DOC-000125"));
+            }
+        }
+
+        [Fact]
+        public void ContainsCodeInFindModeGivesTheDigitsOfTheCode()
+        {
+            uint number = 0;
+            using (Bitmap scan = QRFinder.createQRCode("DOC-000123", 300, 300))
+            {
+                Assert.True(new QRFinder(scan).ContainsCode("doc-", 0, true, ref number));
+            }
+            Assert.Equal(123u, number);
+            Assert.False(new QRFinder().ContainsCode("DOC-", 0, true, ref number));
+        }
+    }
+}
