@@ -361,8 +361,7 @@ namespace IMQRCode
         }
 
         /// <summary>
-        /// Makes a QR code with no quiet zone. The error correction argument is not applied here,
-        /// so the writer's default level is used.
+        /// Makes a QR code with no quiet zone, at the error correction level asked.
         /// </summary>
         public static Bitmap createQRCode(string data, int imageHeight, int imageWidth, int _errorCorrection = 3)
         {
@@ -371,6 +370,9 @@ namespace IMQRCode
             writer.Options = opt;
             writer.Options.PureBarcode = true;
             writer.Format = BarcodeFormat.QR_CODE;
+            // Error correction: 0 = L, 1 = M, 2 = Q, any other value = H.
+            opt.Hints.Add(EncodeHintType.ERROR_CORRECTION, _errorCorrection == 0 ? ErrorCorrectionLevel.L : _errorCorrection == 1 ? ErrorCorrectionLevel.M
+                : _errorCorrection == 2 ? ErrorCorrectionLevel.Q : ErrorCorrectionLevel.H);
             // Wraps the rendered result in a new Bitmap before returning it.
             Bitmap bitmap = new Bitmap(writer.Write(writer.Encode(data)));
             return bitmap;

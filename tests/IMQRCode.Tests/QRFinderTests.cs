@@ -64,6 +64,17 @@ namespace IMQRCode.Tests
         }
 
         [Fact]
+        public void CreateQRCodeUsesTheErrorCorrectionLevelAsked()
+        {
+            using (Bitmap low = QRFinder.createQRCode("QRDATA-42", 200, 200, 0))
+            using (Bitmap byDefault = QRFinder.createQRCode("QRDATA-42", 200, 200))
+            {
+                Assert.Equal("L", Decode(low).ResultMetadata[ResultMetadataType.ERROR_CORRECTION_LEVEL].ToString());
+                Assert.Equal("H", Decode(byDefault).ResultMetadata[ResultMetadataType.ERROR_CORRECTION_LEVEL].ToString());
+            }
+        }
+
+        [Fact]
         public void CheckTextLengthInBarCodeOnAnA4Sheet()
         {
             QRFinder finder = new QRFinder();
