@@ -26,6 +26,20 @@ namespace IMQRCode.Example
             int counter = 1;
             int fit = sheet.CheckTextLengthInBarCode(21, 29.7, 0, 0, 0, 0, 3, 8, "DOC-", ref counter, 0, true, 4, "Invoices");
             Console.WriteLine("CheckTextLengthInBarCode (A4, 3 x 8): " + fit + " " + sheet.PrintErrorMsg);
+
+            // Nobody sits at the print dialog here: a timer presses its OK button.
+            Timer ok = new Timer { Interval = 500 };
+            ok.Tick += (sender, e) =>
+            {
+                if (Application.OpenForms.Count > 0)
+                {
+                    ok.Stop();
+                    Application.OpenForms[0].AcceptButton.PerformClick();
+                }
+            };
+            ok.Start();
+            bool printed = sheet.PrintBarCode(21, 29.7, 0, 0, 0, 0, 3, 8, "DOC-", ref counter, 0, true, 1, 4, "Invoices");
+            Console.WriteLine("PrintBarCode (A4, 3 x 8, 1 page): " + printed + ", counter " + counter + " " + sheet.PrintErrorMsg);
         }
     }
 }

@@ -1,5 +1,7 @@
 using System.Drawing;
 using System.IO;
+using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 using ZXing;
 
@@ -91,6 +93,55 @@ namespace IMQRCode.Tests
 
             Assert.Equal(-1, finder.CheckTextLengthInBarCode(21, 29.7, 0, 0, 0, 0, 3, 0, "DOC-", ref counter, 0, true));
             Assert.NotEqual("", finder.PrintErrorMsg);
+        }
+
+        // Answers the print dialog as a user would, with OK or Cancel; tells whether it was shown.
+        private static bool PrintAnswering(bool ok, ref int counter, int pages, QRFinder finder, out bool printed)
+        {
+            bool shown = false;
+            using (Timer timer = new Timer { Interval = 200 })
+            {
+                timer.Tick += (sender, e) =>
+                {
+                    // Mono keeps its hidden printing status form open after a print: the dialog is
+                    // the modal form.
+                    Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Modal);
+                    if (dialog != null)
+                    {
+                        timer.Stop();
+                        shown = true;
+                        (ok ? dialog.AcceptButton : dialog.CancelButton).PerformClick();
+                    }
+                };
+                timer.Start();
+                printed = finder.PrintBarCode(21, 29.7, 0, 0, 0, 0, 3, 8, "DOC-", ref counter, 0, true, pages, 4, "Invoices");
+            }
+            return shown;
+        }
+
+        [Fact]
+        public void PrintBarCodeCarriesTheCounterAcrossPagesAndWraps()
+        {
+            QRFinder finder = new QRFinder();
+            int counter = 999990;
+            Assert.True(PrintAnswering(true, ref counter, 2, finder, out bool printed));
+            Assert.True(printed);
+            Assert.Equal("", finder.PrintErrorMsg);
+            Assert.Equal(38, counter);
+        }
+
+        [Fact]
+        public void PrintBarCodeCancelledOrWithNoPages()
+        {
+            QRFinder finder = new QRFinder();
+            int counter = 7;
+            Assert.True(PrintAnswering(false, ref counter, 2, finder, out bool printed));
+            Assert.True(printed);
+            Assert.Equal(7, counter);
+
+            Assert.False(PrintAnswering(true, ref counter, 0, finder, out printed));
+            Assert.False(printed);
+            Assert.Equal("Invalid parameters", finder.PrintErrorMsg);
         }
 
         [Fact]
