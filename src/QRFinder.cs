@@ -635,7 +635,7 @@ namespace IMQRCode
                     newH -= my * 2;
                 }
 
-                nX = 0;
+                nX = this._PageMarginLeft == 0 ? 0 : Convert.ToInt32(this._PageMarginLeft);
                 for (int j = 0; j < _nbImagePerColumn; j++)
                 {
                     double newW = _nWidthLabel;

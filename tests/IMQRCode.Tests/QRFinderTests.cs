@@ -1,6 +1,8 @@
 using System.Drawing;
+using System.Drawing.Printing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 using ZXing;
@@ -96,7 +98,7 @@ namespace IMQRCode.Tests
         }
 
         // Answers the print dialog as a user would, with OK or Cancel; tells whether it was shown.
-        private static bool PrintAnswering(bool ok, ref int counter, int pages, QRFinder finder, out bool printed)
+        private static bool PrintAnswering(bool ok, ref int counter, int pages, QRFinder finder, out bool printed, double marginLeft = 0)
         {
             bool shown = false;
             using (Timer timer = new Timer { Interval = 200 })
@@ -114,7 +116,7 @@ namespace IMQRCode.Tests
                     }
                 };
                 timer.Start();
-                printed = finder.PrintBarCode(21, 29.7, 0, 0, 0, 0, 3, 8, "DOC-", ref counter, 0, true, pages, 4, "Invoices");
+                printed = finder.PrintBarCode(21, 29.7, 0, 0, marginLeft, 0, 3, 8, "DOC-", ref counter, 0, true, pages, 4, "Invoices");
             }
             return shown;
         }
@@ -142,6 +144,30 @@ namespace IMQRCode.Tests
             Assert.False(PrintAnswering(true, ref counter, 0, finder, out printed));
             Assert.False(printed);
             Assert.Equal("Invalid parameters", finder.PrintErrorMsg);
+        }
+
+        [Fact]
+        public void PrintBarCodeKeepsEveryRowInsideTheLeftMargin()
+        {
+            QRFinder finder = new QRFinder();
+            int counter = 1;
+            // The cancelled dialog leaves the sheet set up; its page handler then draws on a bitmap.
+            PrintAnswering(false, ref counter, 1, finder, out bool printed, 2);
+            using (Bitmap page = new Bitmap(2100, 2970))
+            {
+                // 10 px a millimetre, so the 2 cm margin is 200 px wide.
+                page.SetResolution(254, 254);
+                using (Graphics g = Graphics.FromImage(page))
+                {
+                    g.Clear(Color.Red);
+                    PageSettings settings = new PageSettings { PaperSize = new PaperSize("A4", 827, 1169) };
+                    typeof(QRFinder).GetMethod("pdoc_PrintPage", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(finder, new object[] { null, new PrintPageEventArgs(g, Rectangle.Empty, Rectangle.Empty, settings) });
+                }
+                // Labels have a white ground: the margin stays red, the first column starts at its edge.
+                Assert.All(Enumerable.Range(0, 297), y => Assert.Equal(Color.Red.ToArgb(), page.GetPixel(190, y * 10).ToArgb()));
+                Assert.Equal(Color.White.ToArgb(), page.GetPixel(210, 2900).ToArgb());
+            }
         }
 
         [Fact]
