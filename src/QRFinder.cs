@@ -799,50 +799,52 @@ namespace IMQRCode
 
         /// <summary>
         /// Large scans are scaled to 1000 px wide, keeping the aspect ratio, to speed up the
-        /// rotation retries. For example, 2480 x 3508 becomes 1000 x 1414. _bmp is replaced by the
-        /// scaled copy.
+        /// rotation retries. For example, 2480 x 3508 becomes 1000 x 1414. The scaled copy is
+        /// disposed after the call; _bmp keeps the scan.
         /// </summary>
         public bool ContainsCode(string str, int barcodetype, bool bCheckWithFindNoCase, ref uint indexIncrement)
         {
             if (_bmp == null) { return false; }
+            Bitmap bmp = _bmp;
             bool bResizedImage = false;
             if (_bmp.Width > 1000)
             {
                 double ratio = 1000.0 / _bmp.Width;
                 double NewHeigth = _bmp.Height * ratio;
-                _bmp = ResizeBitmap(_bmp, 1000, (int)NewHeigth);
+                bmp = ResizeBitmap(_bmp, 1000, (int)NewHeigth);
                 bResizedImage = true;
             }
 
-            if (CheckCodeRotation(_bmp, str, barcodetype, bCheckWithFindNoCase, ref indexIncrement))
+            if (CheckCodeRotation(bmp, str, barcodetype, bCheckWithFindNoCase, ref indexIncrement))
             {
-                if (bResizedImage == true) { _bmp.Dispose(); }
+                if (bResizedImage == true) { bmp.Dispose(); }
                 return true;
             }
 
-            if (bResizedImage == true) { _bmp.Dispose(); }
+            if (bResizedImage == true) { bmp.Dispose(); }
             return false;
         }
 
         public bool IsCode(string str)
         {
             if (_bmp == null) { return false; }
+            Bitmap bmp = _bmp;
             bool bResizedImage = false;
             if (_bmp.Width > 1000)
             {
                 double ratio = 1000.0 / _bmp.Width;
                 double NewHeigth = _bmp.Height * ratio;
-                _bmp = ResizeBitmap(_bmp, 1000, (int)NewHeigth);
+                bmp = ResizeBitmap(_bmp, 1000, (int)NewHeigth);
                 bResizedImage = true;
             }
 
             uint nIndex = 0;
-            if (CheckCodeRotation(_bmp, str, 0, false, ref nIndex))
+            if (CheckCodeRotation(bmp, str, 0, false, ref nIndex))
             {
-                if (bResizedImage == true) { _bmp.Dispose(); }
+                if (bResizedImage == true) { bmp.Dispose(); }
                 return true;
             }
-            if (bResizedImage == true) { _bmp.Dispose(); }
+            if (bResizedImage == true) { bmp.Dispose(); }
             return false;
         }
 

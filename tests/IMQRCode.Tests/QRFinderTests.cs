@@ -194,7 +194,12 @@ namespace IMQRCode.Tests
                     g.RotateTransform(10);
                     g.DrawImage(label, -label.Width / 2, -label.Height / 2);
                 }
-                Assert.True(new QRFinder(scan).IsCode("DOC-000125"));
+                QRFinder finder = new QRFinder(scan);
+                Assert.True(finder.IsCode("DOC-000125"));
+                // The scan is scaled down for each call and stays whole for the next one.
+                uint number = 0;
+                Assert.True(finder.ContainsCode("doc-", 1, true, ref number));
+                Assert.Equal(125u, number);
             }
         }
 
