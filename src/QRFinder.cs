@@ -120,7 +120,7 @@ namespace IMQRCode
                 {
                     Bitmap bmp = new Bitmap(imageWidth, imageHeight);
                     System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bmp);
-                    g.FillRectangle(new System.Drawing.SolidBrush(System.Drawing.Color.White), 0, 0, imageWidth, imageHeight);
+                    g.FillRectangle(System.Drawing.Brushes.White, 0, 0, imageWidth, imageHeight);
                     g.SmoothingMode = SmoothingMode.AntiAlias;
                     g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                     g.PixelOffsetMode = PixelOffsetMode.HighQuality;
@@ -178,6 +178,8 @@ namespace IMQRCode
                     g.DrawLine(p, new System.Drawing.Point(1, imageHeight - 1), new System.Drawing.Point(imageWidth - 1, imageHeight - 1));
 
                     g.Flush();
+                    g.Dispose();
+                    p.Dispose();
                     bmp.Save(imagePath);
                     bitmap.Dispose();
                     bmp.Dispose();
@@ -187,6 +189,7 @@ namespace IMQRCode
                     bitmap.Save(imagePath);
                     bitmap.Dispose();
                 }
+                font.Dispose();
                 return true;
             }
             catch (InvalidCastException)
@@ -294,7 +297,7 @@ namespace IMQRCode
                 {
                     newImageWithText = new Bitmap(imageWidth, imageHeight);
                     System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(newImageWithText);
-                    g.FillRectangle(new System.Drawing.SolidBrush(System.Drawing.Color.White), 0, 0, imageWidth, imageHeight);
+                    g.FillRectangle(System.Drawing.Brushes.White, 0, 0, imageWidth, imageHeight);
                     g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
                     g.SmoothingMode = SmoothingMode.HighQuality;
                     g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
@@ -343,11 +346,13 @@ namespace IMQRCode
                     }
 
                     g.Flush();
+                    g.Dispose();
                     bitmap.Dispose();
                 }
                 else
                     newImageWithText = bitmap;
 
+                font.Dispose();
                 return newImageWithText;
             }
             catch (InvalidCastException)
@@ -374,7 +379,9 @@ namespace IMQRCode
             opt.Hints.Add(EncodeHintType.ERROR_CORRECTION, _errorCorrection == 0 ? ErrorCorrectionLevel.L : _errorCorrection == 1 ? ErrorCorrectionLevel.M
                 : _errorCorrection == 2 ? ErrorCorrectionLevel.Q : ErrorCorrectionLevel.H);
             // Wraps the rendered result in a new Bitmap before returning it.
-            Bitmap bitmap = new Bitmap(writer.Write(writer.Encode(data)));
+            Bitmap rendered = writer.Write(writer.Encode(data));
+            Bitmap bitmap = new Bitmap(rendered);
+            rendered.Dispose();
             return bitmap;
         }
 
@@ -447,6 +454,7 @@ namespace IMQRCode
                     // caption fit check errs on the short side.
                     Bitmap bitmap = createBarCodeBitmap(strTextToEncode, Convert.ToInt32(_nHeightLabel) - 40, Convert.ToInt32(_nWidthLabel) - 90,
                         this._BarCodeType, this._bPrintWithText, ref nCheckNbMaxCharacter, _QRCodeErrorCorrection, _strTextToAdd);
+                    if (bitmap != null) { bitmap.Dispose(); }
                     return nCheckNbMaxCharacter;
                 }
                 catch (System.OverflowException ex)
@@ -581,7 +589,12 @@ namespace IMQRCode
             }
             catch (ArgumentException)
             {
+                pdoc.Dispose();
                 return false;
+            }
+            finally
+            {
+                pnd.Dispose();
             }
         }
 
