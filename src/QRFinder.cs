@@ -430,15 +430,8 @@ namespace IMQRCode
                 // PaperSize takes hundredths of an inch, and one hundredth of an inch is 0.254 mm.
                 // So 210 mm / 0.254 = 827 and 297 mm / 0.254 = 1169.
                 System.Drawing.Printing.PaperSize newPaperSize = new System.Drawing.Printing.PaperSize("Custom", Convert.ToInt32(PageWidth / 0.254), Convert.ToInt32(PageHeight / 0.254));
-                System.Drawing.Printing.Margins newPrintingMargins = new System.Drawing.Printing.Margins(0, 0, 0, 0);
                 try
                 {
-                    var pWidth = newPaperSize.Height;
-                    var mTop = newPrintingMargins.Top;
-                    var mBottom = newPrintingMargins.Bottom;
-                    var pHeight = newPaperSize.Width;
-                    var mLeft = newPrintingMargins.Left;
-                    var mRight = newPrintingMargins.Right;
                     // Label size here is in hundredths of an inch. The integer division by the row
                     // count throws when nbImagePerRow is 0; the general Exception handler below
                     // turns that into -1.
@@ -698,8 +691,6 @@ namespace IMQRCode
                 }
                 nY = nY + Convert.ToSingle(newH);
             }
-
-            float nClipBounds = glPage.ClipBounds.Width;
         }
 
         /// <summary>
@@ -770,8 +761,7 @@ namespace IMQRCode
             for (int i = 0; i < 4; i++)
             {
                 PointF p = points[i];
-                PointF _p = new PointF((float)(p.X * Math.Cos(newAngle) - p.Y * Math.Sin(newAngle)), (float)(p.X * Math.Sin(newAngle) + p.Y * Math.Cos(newAngle)));
-                points[i] = _p;
+                points[i] = new PointF((float)(p.X * Math.Cos(newAngle) - p.Y * Math.Sin(newAngle)), (float)(p.X * Math.Sin(newAngle) + p.Y * Math.Cos(newAngle)));
             }
             float minX = points[0].X, maxX = minX, minY = points[0].Y, maxY = minY;
             if (float.IsNaN(minX) || float.IsNaN(minY))
