@@ -200,7 +200,6 @@ namespace IMQRCode
             {
                 return false;
             }
-            return false;
         }
 
         /// <summary>
