@@ -812,8 +812,8 @@ namespace IMQRCode
             if (_bmp.Width > 1000)
             {
                 double ratio = 1000.0 / _bmp.Width;
-                double NewHeigth = _bmp.Height * ratio;
-                bmp = ResizeBitmap(_bmp, 1000, (int)NewHeigth);
+                double NewHeight = _bmp.Height * ratio;
+                bmp = ResizeBitmap(_bmp, 1000, (int)NewHeight);
                 bResizedImage = true;
             }
 
@@ -835,8 +835,8 @@ namespace IMQRCode
             if (_bmp.Width > 1000)
             {
                 double ratio = 1000.0 / _bmp.Width;
-                double NewHeigth = _bmp.Height * ratio;
-                bmp = ResizeBitmap(_bmp, 1000, (int)NewHeigth);
+                double NewHeight = _bmp.Height * ratio;
+                bmp = ResizeBitmap(_bmp, 1000, (int)NewHeight);
                 bResizedImage = true;
             }
 
