@@ -4,16 +4,11 @@ using System.Windows.Forms;
 using ZXing;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.Drawing.Printing;
 using ZXing.Common;
 using ZXing.Rendering;
 using ZXing.QrCode.Internal;
 using System.Linq;
-using System.Runtime.Versioning;
-using System.Runtime.ConstrainedExecution;
-using System.Runtime.Remoting;
-using System.ComponentModel;
 
 namespace IMQRCode
 {
